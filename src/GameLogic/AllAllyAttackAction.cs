@@ -1,0 +1,20 @@
+using GameForAILogic;
+using LLMBattle.Localization;
+
+namespace GameLogic
+{
+    /// <summary>
+    /// 味方全体攻撃アクション
+    /// </summary>
+    public class AllAllyAttackAction : AllTargetAttackAction
+    {
+        /// <summary>
+        /// Uses AllTargetAttackAction's damage rules, aimed at all allies.
+        /// </summary>
+        public AllAllyAttackAction(string id, string name, int damagePercentage, int mpCost)
+            : base(id, name, damagePercentage, mpCost, TargetType.AllAllies)
+        {
+        }
+
+    }
+}

@@ -460,7 +460,7 @@ public class BattleScene : MonoBehaviour
     {
         if (_instance == null)
         {
-            return new List<Character>();
+            return CharacterCSVLoader.CreateCharactersWithPrefabs(null);
         }
 
         var prefabMap = new Dictionary<string, GameObject>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using LLMBattle.Json;
 using LLMBattle.Localization;
 
 using GameLogic;

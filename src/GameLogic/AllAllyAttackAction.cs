@@ -16,5 +16,9 @@ namespace GameLogic
         {
         }
 
+        public static BaseAction CreateFromData(ActionCardData data)
+        {
+            return new AllAllyAttackAction(data.id, data.name, data.damagePercent, data.mpCost);
+        }
     }
 }

@@ -70,7 +70,7 @@ namespace GameLogic
                     CustomLogger.LogError("CSVからアクションが読み込まれませんでした。デフォルトアクションを追加します。");
                     // Fallback so that a hand always has at least one card to play when the loader
                     // returns nothing usable.
-                    _availableActions.Add(new NormalAttackAction("normal_attack", "通常攻撃", mp: 75, correctionFactor: 0.8, hitCount: 0));
+                    _availableActions.Add(new NormalAttackAction("normal_attack", "通常攻撃", damagePercent: 75, accuracy: 0.8, mpCost: 0));
                 }
             }
             catch (Exception ex)
@@ -78,7 +78,7 @@ namespace GameLogic
                 CustomLogger.LogError("CSVからのアクション読み込みエラー: " + ex.Message);
 
                 // エラーが発生した場合はデフォルトアクションを設定
-                _availableActions.Add(new NormalAttackAction("normal_attack", "通常攻撃", mp: 75, correctionFactor: 0.8, hitCount: 0));
+                _availableActions.Add(new NormalAttackAction("normal_attack", "通常攻撃", damagePercent: 75, accuracy: 0.8, mpCost: 0));
             }
         }
 

@@ -8,6 +8,7 @@ namespace GameLogic
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
+    using GameForAILogic;
     using GameForAILogic.GameLogic;
     using GameLogic.AI;
     using GameLogic.Database;
@@ -522,6 +523,10 @@ namespace GameLogic
                 // カードアニメーションを実行（完了を待つ）
                 var animationTask = new TaskCompletionSource<bool>();
                 BattleScene.RunCoroutine(AnimateActionCardsCoroutine(selectedActionIds, actors, animationTask));
+                if (!UnityViewManager.IsUnityMode)
+                {
+                    animationTask.TrySetResult(true);
+                }
                 // Card animations must finish before any action is carried out.
                 await animationTask.Task;
 
@@ -574,7 +579,7 @@ namespace GameLogic
                         }
 
                         // TargetTypeに応じてターゲットキャラクターを決定
-                        if (actionToExecute.TargetType != TargetType.Default)
+                        if (actionToExecute.TargetType != TargetType.Default && actionToExecute.TargetType != TargetType.Single)
                         {
                             List<Character> targetCharacters = null;
                             switch (actionToExecute.TargetType)

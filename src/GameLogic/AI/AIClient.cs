@@ -114,7 +114,7 @@ namespace GameLogic.AI
             if (UnityViewManager.IsUnityMode)
             {
                 // Unityモード：Resourcesからプロンプトファイルを読み込み
-                string promptFileName = GameSettings.CurrentLanguage == GameSettings.Language.Japanese
+                string promptFileName = GameSettings.CurrentLanguage == Language.Japanese
                     ? "game_play_JP"
                     : "game_play_EN";
 
@@ -132,7 +132,7 @@ namespace GameLogic.AI
             else
             {
                 // 通常モード：ファイルシステムからプロンプトファイルを読み込み
-                string promptFileName = GameSettings.CurrentLanguage == GameSettings.Language.Japanese
+                string promptFileName = GameSettings.CurrentLanguage == Language.Japanese
                     ? "game_play_JP.txt"
                     : "game_play_EN.txt";
                 string promptPath = Path.Combine(PromptDirectoryPath, promptFileName);
@@ -188,8 +188,8 @@ namespace GameLogic.AI
                     string processedMsg = msg;
 
                     // 日本語と英語の判定
-                    string allyTag = GameSettings.CurrentLanguage == GameSettings.Language.Japanese ? "（味方）" : " (ally)";
-                    string enemyTag = GameSettings.CurrentLanguage == GameSettings.Language.Japanese ? "（敵）" : " (enemy)";
+                    string allyTag = GameSettings.CurrentLanguage == Language.Japanese ? "（味方）" : " (ally)";
+                    string enemyTag = GameSettings.CurrentLanguage == Language.Japanese ? "（敵）" : " (enemy)";
 
                     // 味方キャラクターの名前に（味方）を追加
                     foreach (var name in allyNames)
@@ -197,7 +197,7 @@ namespace GameLogic.AI
                         // Japanese names have no word boundaries, so a match must be followed by
                         // whitespace, a listed particle, punctuation or end of line; this keeps a
                         // name from matching inside a longer name.
-                        if (GameSettings.CurrentLanguage == GameSettings.Language.Japanese)
+                        if (GameSettings.CurrentLanguage == Language.Japanese)
                         {
                             // 日本語では助詞の前で判定
                             processedMsg = System.Text.RegularExpressions.Regex.Replace(
@@ -223,7 +223,7 @@ namespace GameLogic.AI
                         // The enemy pass runs on text already tagged for allies; an inserted tag
                         // begins with a full-width bracket or a space, so it still satisfies the
                         // lookahead or word boundary.
-                        if (GameSettings.CurrentLanguage == GameSettings.Language.Japanese)
+                        if (GameSettings.CurrentLanguage == Language.Japanese)
                         {
                             // 日本語では助詞の前で判定
                             processedMsg = System.Text.RegularExpressions.Regex.Replace(

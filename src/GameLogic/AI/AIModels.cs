@@ -180,4 +180,13 @@ namespace GameLogic.AI
             AIModelProvider.RefreshModels();
         }
     }
+
+    // xAIモデル
+    public static class XAIModels
+    {
+        public static AIModel Get(string modelName)
+        {
+            return AIModelProvider.Get("XAI", modelName);
+        }
+    }
 }

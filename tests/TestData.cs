@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Gives each test its own persistent data folder (the stand-in reads GAMEFORAI_DATA_PATH).
+    /// </summary>
+    public static class TestData
+    {
+        public static string NewDataFolder()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "gameforai-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            Environment.SetEnvironmentVariable("GAMEFORAI_DATA_PATH", path);
+            return path;
+        }
+
+        /// <summary>Runs the action and returns what it wrote to the console.</summary>
+        public static string CaptureConsole(Action action)
+        {
+            var original = Console.Out;
+            var writer = new StringWriter();
+            Console.SetOut(writer);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return writer.ToString();
+        }
+    }
+}

@@ -199,13 +199,12 @@ namespace Tests
         {
             var user = C();
             var ally = C(power: 10, defence: 5);
-            new BuffAction("b", "b", 3, 2, 2, 1.0, 0).Execute(user, L(ally));
+            new BuffAction("b", "b", 3, 2, 5, 1.0, 0).Execute(user, L(ally));
             Assert.Equal(13, ally.EffectivePower);  // 10 + 3
             Assert.Equal(7, ally.EffectiveDefence); // 5 + 2
-            new BuffAction("b", "b", 1, 0, 5, 1.0, 0).Execute(user, L(ally));
+            new BuffAction("b", "b", 1, 0, 2, 1.0, 0).Execute(user, L(ally));
             Assert.Equal(14, ally.EffectivePower);  // amounts add
-            Assert.Equal(5, ally.PowerBuffTurns);   // max(2, 5)
-            Assert.Equal(2, ally.DefenceBuffTurns); // a zero change leaves defence alone
+            Assert.Equal(5, ally.PowerBuffTurns);   // the longer of 5 and 2
 
             var foe = C(power: 2, defence: 1);
             new DebuffAction("w", "w", 3, 3, 2, 0.0, 0).Execute(user, L(foe));

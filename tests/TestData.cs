@@ -19,19 +19,21 @@ namespace Tests
             return path;
         }
 
-        /// <summary>Runs the action and returns what it wrote to the console.</summary>
+        /// <summary>Runs the action and returns what it wrote to the console (output and errors).</summary>
         public static string CaptureConsole(Action action)
         {
-            var original = Console.Out;
+            var (output, error) = (Console.Out, Console.Error);
             var writer = new StringWriter();
             Console.SetOut(writer);
+            Console.SetError(writer);
             try
             {
                 action();
             }
             finally
             {
-                Console.SetOut(original);
+                Console.SetOut(output);
+                Console.SetError(error);
             }
             return writer.ToString();
         }

@@ -66,13 +66,14 @@ namespace UnityEngine
     {
         private bool _playing;
         private float _startedAt;
+        private float _oneShotUntil = -1f;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }
         public float pitch { get; set; } = 1f;
 
-        public bool isPlaying => _playing && clip != null && (loop || Time.time - _startedAt < clip.length);
+        public bool isPlaying => (_playing && clip != null && (loop || Time.time - _startedAt < clip.length)) || Time.time <= _oneShotUntil;
 
         public void Play()
         {
@@ -83,10 +84,13 @@ namespace UnityEngine
         public void Stop()
         {
             _playing = false;
+            _oneShotUntil = -1f;
         }
 
+        /// <summary>The source reports playing until the clip's length has passed.</summary>
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
+            _oneShotUntil = System.Math.Max(_oneShotUntil, Time.time + clip.length);
         }
     }
 

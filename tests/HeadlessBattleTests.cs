@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -20,7 +19,7 @@ namespace Tests
     public class HeadlessBattleTests : IDisposable
     {
         private readonly string _data;
-        private readonly int _port = FreePort();
+        private readonly int _port = TestData.FreePort();
 
         public HeadlessBattleTests()
         {
@@ -34,15 +33,6 @@ namespace Tests
             // The scene tests run in Unity mode and in Japanese.
             UnityViewManager.IsUnityMode = true;
             LanguageManager.ChangeLanguage(Language.Japanese);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private SQLiteConnection Database() => new SQLiteConnection(Path.Combine(_data, "game_for_ai.db"));
@@ -147,7 +137,7 @@ namespace Tests
         public void ReplyWithTextAroundTheJsonAndUnknownIdsIsToldAndTheBattleGoesOn()
         {
             // A model that answers chatter around JSON naming a character and an action that don't exist.
-            var junkPort = FreePort();
+            var junkPort = TestData.FreePort();
             var junk = new HttpListener();
             junk.Prefixes.Add($"http://127.0.0.1:{junkPort}/");
             junk.Start();

@@ -66,6 +66,8 @@ namespace Tests
         public void BattleBetweenTwoOwnModelsIsPlayedAndSaved()
         {
             AddOwnModels(("local-a", _port), ("local-b", _port));
+            // The add-model panel's default host is localhost; the stand-in answers there as well.
+            using (var db = Database()) db.Execute("UPDATE UserAIModel SET Host = ? WHERE Name = ?", $"http://localhost:{_port}/api/chat", "local-b");
             using (LocalLLM.ChatServer.Start(_port))
             {
                 var (code, output) = Run("local-a", "local-b");

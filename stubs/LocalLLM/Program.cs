@@ -45,6 +45,8 @@ namespace LocalLLM
         private ChatServer(int port)
         {
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            // The title screen's add-model panel proposes http://localhost:11434/api/chat.
+            _listener.Prefixes.Add($"http://localhost:{port}/");
         }
 
         /// <summary>待ち受けを始めて、すぐに返す</summary>

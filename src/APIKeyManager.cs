@@ -248,8 +248,9 @@ public class APIKeyManager : MonoBehaviour
         }
         catch (Exception ex)
         {
-            // Logged and not rethrown, so the caller's catch never sees write errors.
+            // Logged and rethrown, so Save shows the error popup instead of the success one.
             CustomLogger.LogError($"Config保存エラー ({key}): " + ex.Message);
+            throw;
         }
     }
 

@@ -231,7 +231,7 @@ public class BattleScene : MonoBehaviour
 
     /// <summary>
     /// Showing the status panels freezes Time.timeScale and hides the message and card areas.
-    /// Hiding them sets the time scale back to 1.
+    /// Hiding them sets the time scale back to 1, or leaves it at 0 while the battle is paused.
     /// </summary>
     private void ToggleStatusPanels()
     {
@@ -247,7 +247,7 @@ public class BattleScene : MonoBehaviour
         }
         else
         {
-            Time.timeScale = 1f;
+            Time.timeScale = _isPaused ? 0f : 1f;
 
             _battleMessage?.SetActive(true);
             _actionCardsOfA?.SetActive(true);
@@ -279,7 +279,7 @@ public class BattleScene : MonoBehaviour
         }
         else
         {
-            Time.timeScale = 1f;
+            Time.timeScale = _isStatusPanelVisible ? 0f : 1f;
             _battleLogController?.gameObject.SetActive(false);
             _responseWindow?.SetActive(false);
             _promptWindow?.SetActive(false);
@@ -1318,8 +1318,8 @@ public class BattleScene : MonoBehaviour
         vsRect.DOScale(1.2f, 0.15f).SetEase(Ease.OutBack);
         vsText.DOFade(1f, 0.15f);
 
-        // This scale tween starts at the same time as the 1.2 pop and has no delay.
-        vsRect.DOScale(1f, 0.25f);
+        // Settles back to 1 once the 1.2 pop has finished.
+        vsRect.DOScale(1f, 0.25f).SetDelay(0.15f);
 
         DOTween.Sequence()
                .Append(canvas.transform.DOShakePosition(0.25f, strength: 10, vibrato: 20, randomness: 90, snapping: false, fadeOut: true));
@@ -2073,9 +2073,9 @@ public class BattleScene : MonoBehaviour
 
         _showAiCommunicationButton?.onClick.RemoveAllListeners();
 
-        // The time scale is global, so a paused battle would stay frozen after leaving the scene
-        // if it were not reset here.
-        if (_isPaused)
+        // The time scale is global, so a paused battle, or one left with the status panels open,
+        // would stay frozen after leaving the scene if it were not reset here.
+        if (_isPaused || _isStatusPanelVisible)
         {
             Time.timeScale = 1f;
             _isPaused = false;

@@ -163,7 +163,8 @@ public class MatrixBinaryStream : MonoBehaviour
         }
         
         // Ends the animation after displayDuration even if StopThinkingAnimation is never called.
-        StartCoroutine(AutoStop());
+        // Tracked with the columns, so a manual stop also cancels it.
+        streamCoroutines.Add(StartCoroutine(AutoStop()));
     }
 
     public void StopThinkingAnimation()

@@ -47,7 +47,8 @@ public class DefaultPlayers
 public class CliSettings
 {
     /// <summary>
-    /// Short names mapped to model ids.
+    /// Short names mapped to model ids. JsonUtility skips dictionaries, so game-settings.json is
+    /// read with JsonConvert.
     /// </summary>
     public Dictionary<string, string> modelMappings;
     public List<string> helpText;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using LLMBattle.Localization;
+using Newtonsoft.Json;
 
 using GameLogic;
 
@@ -108,8 +109,9 @@ public class ModelConfigurationService
                 var json = File.ReadAllText(path);
                 // Defaults are used only when the file is missing or reading throws; parsed
                 // content is kept even with sections absent, and the getters below cover null
-                // sections.
-                _gameConfiguration = JsonUtility.FromJson<GameConfiguration>(json);
+                // sections. JsonUtility cannot read the modelMappings dictionary, so JsonConvert
+                // reads this file.
+                _gameConfiguration = JsonConvert.DeserializeObject<GameConfiguration>(json);
             }
             else
             {

@@ -64,7 +64,9 @@ public class TitleScene : MonoBehaviour
         // Every later step reads or writes _database, so the connection and tables must exist
         // before the dropdowns, battle history and user model setup run. If opening fails, the
         // error popup is shown and the later steps run against a connection that may be null or
-        // half-initialised.
+        // half-initialised. The popup is hidden first so that error stays on screen.
+        if (_generalPopup != null)
+            _generalPopup.SetActive(false); // 初期状態では非表示
         await InitializeDatabaseAsync();
         
         // BGMを再生開始
@@ -87,7 +89,8 @@ public class TitleScene : MonoBehaviour
         }
         
         // ゲーム起動ログを送信
-        await SendGameStartLogAsync();
+        // Not awaited, so a slow or unreachable log server does not hold back the listeners below.
+        _ = SendGameStartLogAsync();
         
         if (_newGameButton != null)
             _newGameButton.onClick.AddListener(OnNewGameClicked);
@@ -103,8 +106,6 @@ public class TitleScene : MonoBehaviour
             _prepareBattlePopup.SetActive(false); // 初期状態では非表示
         
         // 汎用ポップアップの初期設定
-        if (_generalPopup != null)
-            _generalPopup.SetActive(false); // 初期状態では非表示
         if (_popupOkButton != null)
             _popupOkButton.onClick.AddListener(OnPopupCloseClicked);
         if (_popupCloseButton != null)

@@ -66,13 +66,13 @@ public class VFXManager : MonoBehaviour
         // Each flash lives 0.2 seconds, so several flashes overlap at any moment.
         float flashInterval = 0.005f;  
 
-        // Only the first target is checked here: it seeds the bounds, so a destroyed first target
-        // ends the whole effect even when others are alive. Inactive or destroyed later targets
-        // are skipped so they do not stretch the area.
-        if (targets[0].InstantiatedObject == null) yield break; // Skip if the target is destroyed
+        // The first target still shown seeds the bounds; inactive or destroyed targets are
+        // skipped so they neither end the effect nor stretch the area.
+        var first = targets.Find(t => t.InstantiatedObject != null && t.InstantiatedObject.activeSelf);
+        if (first == null) yield break; // Skip if every target is destroyed or hidden
 
         // Calculate the bounds to cover all the targets
-        Bounds bounds = new Bounds(targets[0].InstantiatedObject.transform.position, Vector3.zero);
+        Bounds bounds = new Bounds(first.InstantiatedObject.transform.position, Vector3.zero);
         foreach (var target in targets)
         {
             if (target.InstantiatedObject != null && target.InstantiatedObject.activeSelf)
@@ -109,11 +109,9 @@ public class VFXManager : MonoBehaviour
             Destroy(flash, 0.2f);
 
             // Wait before the next flash
-            elapsed += flashInterval;
-            // Frames usually last longer than 0.005 seconds, so each wait takes about one frame
-            // while elapsed grows only by the interval. The burst therefore runs for about
-            // duration / 0.005 frames: 200 frames at the default of 1 second, which is over 3
-            // seconds at 60 fps.
+            // Frames usually last longer than 0.005 seconds, so each wait takes about one frame:
+            // elapsed grows by the longer of the two, and the burst lasts about duration seconds.
+            elapsed += Mathf.Max(flashInterval, Time.deltaTime);
             yield return new WaitForSeconds(flashInterval);
         }
     }

@@ -172,6 +172,9 @@ namespace Tests
             Assert.Equal(100, b.Hp);     // 95 + min(30, 5)
             new AllAllyHealAction("g", "g", 30, 0.0, 0).Execute(user, L(a));
             Assert.Equal(80, a.Hp);
+
+            // The card shows the heal's own odds.
+            Assert.Equal("80", new HealAction("h", "h", 5, 0.8, 0).GetSuccessRateText());
         }
 
         [Fact]
@@ -284,9 +287,20 @@ namespace Tests
             await gm.ExecuteAllTargetsActionAsync(hero, L(foe, foe2), new AllEnemyAttackAction("f", "f", 100, 0));
             Assert.Equal(4, hero.Level);
 
+            // A foe already down gives no level again: headless and in the scene's coroutine alike.
+            new ReviveAction("r", "r", 5, 1.0, 0).Execute(hero, L(foe2));
+            await gm.ExecuteAllTargetsActionAsync(hero, L(foe, foe2), new AllEnemyAttackAction("f", "f", 100, 0));
+            Assert.Equal(5, hero.Level);
+            new ReviveAction("r", "r", 5, 1.0, 0).Execute(hero, L(foe2));
+            var frames = gm.ExecuteAllTargetsActionCoroutine(hero, L(foe, foe2), new AllEnemyAttackAction("f", "f", 100, 0));
+            while (frames.MoveNext())
+            {
+            }
+            Assert.Equal(6, hero.Level);
+
             hero.TakeDamage(1000);
             hero.LevelUp(); // the fallen do not level
-            Assert.Equal(4, hero.Level);
+            Assert.Equal(6, hero.Level);
         }
 
         [Fact]

@@ -159,8 +159,30 @@ namespace Tests
                 Do("click _statusToggleButton");
                 Assert.Equal(1f, Time.timeScale);
                 Assert.Null(Program.Find("_statusPanel"));
+
+                // Leaving with the panels open does not leave the next scene frozen.
+                Do("click _statusToggleButton");
                 Leave();
+                Assert.Equal(1f, Time.timeScale);
             }
+        }
+
+        [Fact]
+        public void AreaAttackFlashesForItsDurationInGameTime()
+        {
+            TestData.NewDataFolder();
+            NewRun();
+            var vfx = new GameObject("VFXManager").AddComponent<VFXManager>();
+            var flash = SceneParts.Prefab(new GameObject("_muzzleFlashPrefab"));
+            flash.AddComponent<SpriteRenderer>();
+            SceneParts.Set(vfx, "_muzzleFlashPrefab", flash);
+            var target = new Character("c", "c", 10, 10, 10, 10) { InstantiatedObject = new GameObject("c") };
+
+            vfx.PlayAreaAttackEffect(new List<Character> { target }); // 1 s of flashes, each shown 0.2 s
+            EngineHost.Run(0.5f);
+            Assert.NotEmpty(Object.FindObjectsOfType<SpriteRenderer>());
+            EngineHost.Run(1f);
+            Assert.Empty(Object.FindObjectsOfType<SpriteRenderer>());
         }
 
         [Fact]

@@ -112,6 +112,19 @@ namespace Tests
                 Assert.Equal(requestCount, db.Table<AIRequestResponse>().Count());
             }
 
+            // A model against itself: both sides answer under one name.
+            using (LocalLLM.ChatServer.Start(_port))
+            {
+                played = Run("local-a", "local-a").output;
+            }
+            using (var db = Database())
+            {
+                battleId = db.Table<BattleResult>().OrderByDescending(r => r.Id).First().BattleId;
+            }
+            (code, replayed) = Run("--replay", battleId);
+            Assert.Equal(0, code);
+            Assert.Equal(BattleLog(played), BattleLog(replayed));
+
             var (missingCode, missing) = Run("--replay", "no-such-battle");
             Assert.NotEqual(0, missingCode);
             Assert.Contains("Error:", missing);

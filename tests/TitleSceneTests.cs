@@ -65,6 +65,13 @@ namespace Tests
             using (var db = new SQLiteConnection(Path.Combine(data, "game_for_ai.db")))
             {
                 Assert.Equal("sk-test-123", db.Table<Config>().First(c => c.Key == "openai_api_key").Value);
+
+                // A write that fails (the file locked by another program) is told, not shown as saved.
+                db.Execute("BEGIN EXCLUSIVE");
+                Do("click _saveButton");
+                Assert.True(EngineHost.RunUntil(() => Text("_popupTitleText") == GameSettings.GetText("エラー", "Error"), 10f));
+                Assert.StartsWith(GameSettings.GetText("APIキーの保存に失敗しました", "Failed to save API keys"), Text("_popupMessageText"));
+                db.Execute("ROLLBACK");
             }
 
             Start(data);

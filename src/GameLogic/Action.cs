@@ -395,6 +395,16 @@ namespace GameLogic
         {
             return FormatActionDescription();
         }
+
+        /// <summary>
+        /// 成功率テキスト
+        /// </summary>
+        /// <returns></returns>
+        public override string GetSuccessRateText()
+        {
+            return $"{(_successRate * 100)}";
+        }
+
         public override void Execute(Character user, List<Character> targets)
         {
             // Single target heals only targets[0]; any other type heals every living character in

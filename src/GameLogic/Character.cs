@@ -149,8 +149,9 @@ namespace GameLogic
         /// <summary>MP回復</summary>
         public void RestoreMp(int amount)
         {
-            Mp = Math.Min(MaxMp, Mp + amount);
-            BattleMessage.Add(Localization.LocalizationDictionary.Get("{0} はMP {1} を回復した。現在MP: {2}", Name, amount, Mp));
+            int restoreAmount = Math.Min(amount, MaxMp - Mp);
+            Mp += restoreAmount;
+            BattleMessage.Add(Localization.LocalizationDictionary.Get("{0} はMP {1} を回復した。現在MP: {2}", Name, restoreAmount, Mp));
         }
 
         /// <summary>レベルを+1し、最大HPとMP、攻撃力、防御力を上昇させる</summary>

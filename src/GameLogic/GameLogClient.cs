@@ -62,6 +62,7 @@ public class GameLogClient
 
     public async Task SendBattleStartAsync(string model, string character, string opponent)
     {
+        _sessionStartTime = DateTime.UtcNow;
         if (string.IsNullOrEmpty(_userId))
         {
             CustomLogger.LogError("ユーザーIDが設定されていません");
@@ -87,8 +88,8 @@ public class GameLogClient
             return;
         }
 
-        // Measured from when this instance was created, not from battle start. The cast drops
-        // fractions, so 12.9 s is sent as 12.
+        // Measured from the last SendBattleStartAsync. The cast drops fractions, so 12.9 s is
+        // sent as 12.
         var sessionDuration = (DateTime.UtcNow - _sessionStartTime).TotalSeconds;
         var data = new
         {
@@ -98,10 +99,10 @@ public class GameLogClient
             logs = new List<string>(_sessionLogs)
         };
 
-        // The logs were copied into the payload, and the buffer is cleared afterwards whether or
-        // not the send succeeded.
+        // The logs were copied into the payload, and those entries are removed afterwards whether
+        // or not the send succeeded; lines added during the send are kept.
         await SendJsonRequestAsync("/battle_end", data);
-        _sessionLogs.Clear();
+        _sessionLogs.RemoveRange(0, data.logs.Count);
     }
 
     public async Task SendErrorAsync(string errorType, string message)

@@ -320,10 +320,11 @@ namespace GameLogic
             yield return new WaitForSeconds(0.5f);
 
             // アクション適用
+            var aliveBeforeAction = targets.Where(t => t.IsAlive).ToList();
             baseAction.ExecuteWithMpCost(actor, targets);
 
             // ダメージが原因で戦闘不能になった場合は以下の処理を実施
-            foreach (var target in targets.ToList())
+            foreach (var target in aliveBeforeAction)
                 if (!target.IsAlive && IsTargetEnemy(actor, target))
                 {
                     // レベルアップ
@@ -508,11 +509,12 @@ namespace GameLogic
             if (targets.Count > 0) actor.PlayActionAnimation(isAttackAll);
 
             // アクション適用
+            var aliveBeforeAction = targets.Where(t => t.IsAlive).ToList();
             baseAction.ExecuteWithMpCost(actor, targets);
 
-            // Same rule as the Unity path: targets that were already down before the action also
-            // give a level up.
-            foreach (var target in targets.ToList())
+            // Same rule as the Unity path and single targets: only targets that were standing
+            // before the action give a level up.
+            foreach (var target in aliveBeforeAction)
                 if (!target.IsAlive && IsTargetEnemy(actor, target))
                 {
                     BattleMessage.Add(LocalizationDictionary.Get("{0} を倒した！", target.Name));

@@ -827,18 +827,17 @@ namespace GameLogic
             {
                 // BattleHistoryManagerを使用してバトル結果を取得
                 var battleResult = await BattleHistoryManager.GetBattleDetailsAsync(database, battleId);
+                // A failed start throws, so Main stops instead of playing a fresh battle.
                 if (battleResult == null)
                 {
-                    CustomLogger.LogError($"BattleID {battleId} のバトル結果が見つかりません");
-                    return;
+                    throw new InvalidOperationException($"BattleID {battleId} のバトル結果が見つかりません");
                 }
 
                 // 再生モードを初期化
                 bool initResult = await ReplayManager.InitializeReplayModeAsync(battleId, database);
                 if (!initResult)
                 {
-                    CustomLogger.LogError("再生モードの初期化に失敗しました");
-                    return;
+                    throw new InvalidOperationException("再生モードの初期化に失敗しました");
                 }
 
                 // 記録されたAIレスポンスから元のプレイヤー情報を取得
@@ -859,9 +858,10 @@ namespace GameLogic
                     // PlayerBの名前を記録から取得
                     var playerNames = aiResponses.Select(r => r.PlayerName).Distinct().ToList();
                     // Player B's name is taken as the first distinct responder name that is not
-                    // Player A's. With no responses from B it stays unset, and B falls back to its
-                    // normal display name.
-                    var playerBName = playerNames.FirstOrDefault(name => name != battleDetails.FirstPlayerName);
+                    // Player A's. When there is none (a model against itself, or no responses from
+                    // B), it is the stored result's other player.
+                    var playerBName = playerNames.FirstOrDefault(name => name != battleDetails.FirstPlayerName)
+                        ?? (battleDetails.WinnerName == battleDetails.FirstPlayerName ? battleDetails.LoserName : battleDetails.WinnerName);
 
                     if (playerBName != null)
                     {
@@ -881,6 +881,7 @@ namespace GameLogic
             catch (Exception ex)
             {
                 CustomLogger.LogError($"再生モード初期化エラー: {ex.Message}");
+                throw;
             }
         }
 

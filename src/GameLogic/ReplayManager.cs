@@ -55,18 +55,19 @@ namespace GameLogic {
                 CustomLogger.Log($"[ReplayManager] バトル存在確認OK");
                 
                 // AI応答を全て取得
-                _storedResponses = await BattleHistoryManager.GetBattleAIResponsesAsync(database, battleId);
-                CustomLogger.Log($"[ReplayManager] AI応答取得: {_storedResponses.Count}件");
+                var storedResponses = await BattleHistoryManager.GetBattleAIResponsesAsync(database, battleId);
+                CustomLogger.Log($"[ReplayManager] AI応答取得: {storedResponses.Count}件");
                 
                 // A battle with no stored responses is refused, because replay would have nothing
-                // to return.
-                if (_storedResponses.Count == 0)
+                // to return. The previous responses stay in place with the previous mode.
+                if (storedResponses.Count == 0)
                 {
                     CustomLogger.LogError($"バトル {battleId} のAI応答が見つかりません");
                     return false;
                 }
                 
                 // 再現モードを有効化
+                _storedResponses = storedResponses;
                 _isReplayMode = true;
                 _replayBattleId = battleId;
                 _currentResponseIndex = 0;

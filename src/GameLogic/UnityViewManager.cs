@@ -403,6 +403,7 @@ namespace GameLogic
 
             // ポップアップオブジェクトを破棄
             Object.Destroy(popupObj);
+            Object.Destroy(textMesh.fontSharedMaterial);
         }
         
         /// <summary>

@@ -262,6 +262,8 @@ namespace UnityEngine
 
         public static int Max(int a, int b) => a > b ? a : b;
 
+        public static float Max(float a, float b) => a > b ? a : b;
+
         public static float Min(params float[] values)
         {
             float m = values[0];

@@ -232,7 +232,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Public fields and [SerializeField] fields, through Newtonsoft.Json.</summary>
+    /// <summary>Public fields and [SerializeField] fields, through Newtonsoft.Json; as in the engine, dictionaries are skipped.</summary>
     public static class JsonUtility
     {
         private static readonly JsonSerializerSettings _settings = new JsonSerializerSettings
@@ -254,6 +254,7 @@ namespace UnityEngine
             {
                 return objectType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute)))
+                    .Where(f => !typeof(System.Collections.IDictionary).IsAssignableFrom(f.FieldType))
                     .Cast<MemberInfo>()
                     .ToList();
             }

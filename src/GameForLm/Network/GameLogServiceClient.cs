@@ -24,8 +24,8 @@ namespace GameForLm.Network
         private string _userId;
         private DateTime _sessionStartTime;
         /// <summary>
-        /// Grows with every Unity log message until SendBattleEndAsync clears it; SendErrorAsync
-        /// sends it but leaves it in place.
+        /// Grows with every Unity log message until SendBattleEndAsync removes the entries it sent;
+        /// SendErrorAsync sends it but leaves it in place.
         /// </summary>
         private List<string> _sessionLogs = new List<string>();
 
@@ -48,8 +48,7 @@ namespace GameForLm.Network
 
         private void Awake()
         {
-            // Battle durations are measured from this moment, not from battle start, so every
-            // SendBattleEndAsync reports time since the component woke.
+            // Battle durations are measured from here until SendBattleStartAsync resets the start.
             _sessionStartTime = DateTime.UtcNow;
             // Subscribed here and removed in OnDestroy so a destroyed client never keeps receiving
             // log callbacks.
@@ -120,6 +119,7 @@ namespace GameForLm.Network
         /// </summary>
         public async Task SendBattleStartAsync(string model, string character, string opponent)
         {
+            _sessionStartTime = DateTime.UtcNow;
             if (string.IsNullOrEmpty(_userId))
             {
                 GameLogic.CustomLogger.LogError("ユーザーIDが設定されていません");
@@ -162,8 +162,9 @@ namespace GameForLm.Network
 
             await SendJsonRequestAsync("/battle_end", data);
             // Runs after the send finishes whether it succeeded or not, since SendJsonRequestAsync
-            // swallows failures.
-            _sessionLogs.Clear();
+            // swallows failures. Only the sent entries are removed; those added meanwhile wait for
+            // the next send.
+            _sessionLogs.RemoveRange(0, data.logs.Count);
         }
 
         /// <summary>

@@ -1859,7 +1859,7 @@ public class BattleScene : MonoBehaviour
         }
         else
         {
-            Time.timeScale = 1f;
+            Time.timeScale = _isStatusPanelVisible ? 0f : 1f;
         }
 
         UpdateTestButtonText();

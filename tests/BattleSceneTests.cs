@@ -126,6 +126,9 @@ namespace Tests
                 Assert.Equal(requests[1].ParsedResponse, Text("_responseDisplayText"));
                 Assert.Equal(requests[1].PlayerName, Text("_aiNameDisplayText"));
 
+                // A user's click comes frames later, after the window's Start has added the paging
+                // listeners (a quick query can show the latest record before any frame ran).
+                Do("wait 0.1");
                 Do("click _prevButton");
                 Assert.True(EngineHost.RunUntil(() => Text("_promptDisplayText") == requests[0].RequestPrompt, 10f));
                 Assert.Equal(requests[0].PlayerName, Text("_aiNameDisplayText"));

@@ -250,11 +250,11 @@ public class ActionCard : MonoBehaviour
             .SetLoops(-1, LoopType.Yoyo)
             .SetDelay(randomDelay);
 
-        // Used as the X tween's duration (2–4 s), not as a delay.
-        float randomDelayX = UnityEngine.Random.Range(2f, 4f);
+        // The X tween's duration (2–4 s).
+        float floatDurationX = UnityEngine.Random.Range(2f, 4f);
         float horizontalAmount = 50f;
 
-        transform.DOLocalMoveX(transform.localPosition.x + horizontalAmount, randomDelayX)
+        transform.DOLocalMoveX(transform.localPosition.x + horizontalAmount, floatDurationX)
             .SetEase(Ease.InOutSine)
             .SetLoops(-1, LoopType.Yoyo)
             .SetDelay(randomDelay + 0.5f);

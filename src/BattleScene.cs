@@ -1632,7 +1632,7 @@ public class BattleScene : MonoBehaviour
         }
     }
 
-    private static IEnumerator UpdateAIThinkingStatus(string playerName)
+    private static IEnumerator UpdateAIThinkingStatus(string teamKey)
     {
         if (_instance == null)
         {
@@ -1641,11 +1641,11 @@ public class BattleScene : MonoBehaviour
 
         TextMeshProUGUI statusText = null;
 
-        if (playerName == "PlayerA" && _instance._playerAStatus != null)
+        if (teamKey == "PlayerA" && _instance._playerAStatus != null)
         {
             statusText = _instance._playerAStatus;
         }
-        else if (playerName == "PlayerB" && _instance._playerBStatus != null)
+        else if (teamKey == "PlayerB" && _instance._playerBStatus != null)
         {
             statusText = _instance._playerBStatus;
         }
@@ -1657,7 +1657,7 @@ public class BattleScene : MonoBehaviour
 
         // The start time is read once, so restarting the timer needs a new coroutine, which
         // StartAIThinkingGlow starts.
-        float startTime = _aiThinkingStartTimes.ContainsKey(playerName) ? _aiThinkingStartTimes[playerName] : Time.realtimeSinceStartup;
+        float startTime = _aiThinkingStartTimes.ContainsKey(teamKey) ? _aiThinkingStartTimes[teamKey] : Time.realtimeSinceStartup;
         int lastDisplayedSeconds = -1;
 
         while (true)
@@ -1679,7 +1679,7 @@ public class BattleScene : MonoBehaviour
         }
     }
 
-    private static void UpdateAIStatusText(string playerName, string statusMessage)
+    private static void UpdateAIStatusText(string teamKey, string statusMessage)
     {
         if (_instance == null)
         {
@@ -1688,11 +1688,11 @@ public class BattleScene : MonoBehaviour
 
         TextMeshProUGUI statusText = null;
 
-        if (playerName == "PlayerA" && _instance._playerAStatus != null)
+        if (teamKey == "PlayerA" && _instance._playerAStatus != null)
         {
             statusText = _instance._playerAStatus;
         }
-        else if (playerName == "PlayerB" && _instance._playerBStatus != null)
+        else if (teamKey == "PlayerB" && _instance._playerBStatus != null)
         {
             statusText = _instance._playerBStatus;
         }
@@ -1751,19 +1751,19 @@ public class BattleScene : MonoBehaviour
         }
     }
 
-    private static void ShowStrategyFukidasi(string playerName, string strategy)
+    private static void ShowStrategyFukidasi(string teamKey, string strategy)
     {
         if (_instance == null) return;
 
         Image fukidasi = null;
         TextMeshProUGUI fukidasiText = null;
 
-        if (playerName == "PlayerA")
+        if (teamKey == "PlayerA")
         {
             fukidasi = _instance._playerAFukidasi;
             fukidasiText = _instance._playerAFukidasiTMP;
         }
-        else if (playerName == "PlayerB")
+        else if (teamKey == "PlayerB")
         {
             fukidasi = _instance._playerBFukidasi;
             fukidasiText = _instance._playerBFukidasiTMP;

@@ -154,10 +154,10 @@ public class VFXManager : MonoBehaviour
 
         Vector3 pos = target.InstantiatedObject.transform.position;
         
-        GameObject vortex = Instantiate(_healPrefab, pos, Quaternion.identity);
-        vortex.SetActive(true);
+        GameObject heal = Instantiate(_healPrefab, pos, Quaternion.identity);
+        heal.SetActive(true);
 
-        Destroy(vortex, 2f);
+        Destroy(heal, 2f);
     }
     public void PlayBuffEffect(Character target)
     {
@@ -166,10 +166,10 @@ public class VFXManager : MonoBehaviour
         Vector3 pos = target.InstantiatedObject.transform.position;
         pos.y += 1.5f;
 
-        GameObject vortex = Instantiate(_buffPrefab, pos, Quaternion.identity);
-        vortex.SetActive(true);
+        GameObject buff = Instantiate(_buffPrefab, pos, Quaternion.identity);
+        buff.SetActive(true);
 
-        Destroy(vortex, 2f);
+        Destroy(buff, 2f);
     }
     public void PlayOtherEffect(Character target)
     {

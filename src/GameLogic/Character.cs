@@ -160,23 +160,23 @@ namespace GameLogic
             // Dead characters do not level up.
             if (!IsAlive) return;
             Level++;
-            const int LevelUpHpMp = 5;
+            const int LevelUpHp = 5;
             const int LevelUpPower = 2;
             const int LevelUpMp = 3;
             const int LevelUpDefence = 1;
             // HP rises by 5 and MP by 3, in both the maximum and the current value, so the missing
             // amount is unchanged. For example, HP 7/20 becomes 12/25.
-            MaxHp += LevelUpHpMp;
+            MaxHp += LevelUpHp;
             MaxMp += LevelUpMp;
             Power += LevelUpPower; // 攻撃力は固定バフ
             Defence += LevelUpDefence;
 
             // 回復込みで強化
-            Hp += LevelUpHpMp;
+            Hp += LevelUpHp;
             Mp += LevelUpMp;
 
             // Unity ViewにLevel UP表示を委譲
-            UnityViewManager.ShowLevelUpPopups(this, LevelUpHpMp, LevelUpMp, LevelUpPower, LevelUpDefence);
+            UnityViewManager.ShowLevelUpPopups(this, LevelUpHp, LevelUpMp, LevelUpPower, LevelUpDefence);
             UnityViewManager.PlayLevelUpSE();
         }
 

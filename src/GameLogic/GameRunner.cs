@@ -434,7 +434,7 @@ namespace GameLogic
                 var aiClient = new AIClient(openaiApiKey, anthropicApiKey, googleApiKey, xaiApiKey, battleId, database);
 
                 // AIに行動決定を依頼（現在のターン数と行動済み状態も含める）
-                var turnLimitWarning = (decimal)_gameManager.CurrentTurn / 2.0m;
+                var turnNumber = (decimal)_gameManager.CurrentTurn / 2.0m;
                 BattleScene.StartAIThinkingGlow(_gameManager.IsTeamATurn);
                 string aiDecision = null;
                 try
@@ -444,7 +444,7 @@ namespace GameLogic
                         currentPlayer.GetStatusForAI(),
                         opposingPlayer.GetStatusForAI(),
                         selectedActionMessages,
-                        turnLimitWarning, true, currentPlayer.Name
+                        turnNumber, true, currentPlayer.Name
                         );
                 }
                 catch (Exception ex)

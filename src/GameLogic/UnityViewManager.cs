@@ -715,11 +715,11 @@ namespace GameLogic
                     Vector3 meleeAttackPosition = targetPosition - direction * 1.5f;
 
                     // 前方に移動（0.2秒で移動）
-                    var moveFormer = actor.InstantiatedObject.transform.DOMove(meleeAttackPosition, 0.2f).SetEase(Ease.OutQuad);
+                    var moveForward = actor.InstantiatedObject.transform.DOMove(meleeAttackPosition, 0.2f).SetEase(Ease.OutQuad);
                     // The strike plays only after the move tween finishes. If the tween is killed
                     // early, WaitForCompletion returns and the sequence carries on from wherever
                     // the actor stopped.
-                    yield return moveFormer.WaitForCompletion();
+                    yield return moveForward.WaitForCompletion();
 
                     // 技アニメーション実行
                     if (isAttackAction)
@@ -818,13 +818,13 @@ namespace GameLogic
                     Vector3 direction = (targetPosition - originalPosition).normalized;
                     
                     // ターゲットの手前で戦闘不能位置を決定
-                    Vector3 coveredTargetPosition = targetPosition - direction * 3.0f;
+                    Vector3 collapsePosition = targetPosition - direction * 3.0f;
                     
                     // 戦闘不能状態に移行
                     heroCharacter.SetState(Assets.HeroEditor.Common.Scripts.CharacterScripts.CharacterState.DeathF);
                     
                     // 前方に移動
-                    var moveForward = actor.InstantiatedObject.transform.DOMove(coveredTargetPosition, 0.4f).SetEase(Ease.Linear);
+                    var moveForward = actor.InstantiatedObject.transform.DOMove(collapsePosition, 0.4f).SetEase(Ease.Linear);
                     yield return moveForward.WaitForCompletion();
                     
                     // ターゲットのそばで少し待機（倒れている演出）

@@ -143,9 +143,9 @@ namespace GameForAILogic.GameLogic
             // they were added.
             if (UnityViewManager.IsUnityMode)
             {
-                foreach (var stat in Instance._messages)
+                foreach (var message in Instance._messages)
                 {
-                    CustomLogger.Log(stat);
+                    CustomLogger.Log(message);
                 }
             }
         }

@@ -216,7 +216,7 @@ namespace GameLogic
                     return null;
                 }
 
-                ActionCardData data = new ActionCardData
+                return new ActionCardData
                 {
                     id = values[0].Trim(),
                     name = values[1].Trim(),
@@ -235,8 +235,6 @@ namespace GameLogic
                     iconPath = values[14].Trim(),
                     targetType = values[15].Trim()
                 };
-
-                return data;
             }
             catch (Exception ex)
             {

@@ -1430,8 +1430,8 @@ public class BattleScene : MonoBehaviour
         string teamKey = isTeamATurn ? "PlayerA" : "PlayerB";
 
         // This clears any glow, timer coroutine or saved outline left from an earlier start for
-        // this team, without the sound or the "finished" message. Without it, the saved outline at
-        // 1347 would capture the glowing values.
+        // this team, without the sound or the "finished" message. Without it, the outline saved below
+        // would capture the glowing values.
         StopAIThinkingGlowInternal(isTeamATurn, null, playSE: false, showMessage: false);
 
         if (_instance._backgroundOverlay != null)
@@ -1603,8 +1603,8 @@ public class BattleScene : MonoBehaviour
             float cameraDuration = 0.3f;
 
             // The camera stays on the acting side for 3.5 seconds, then returns over 0.3 seconds.
-            // If a new turn starts in the meantime, this tween is killed at 1378 and the home
-            // position is kept.
+            // If a new turn starts in the meantime, this tween is killed in StartAIThinkingGlow and
+            // the home position is kept.
             _cameraTween = mainCamera.transform.DOMove(_originalCameraPosition.Value, cameraDuration)
                                              .SetEase(Ease.OutCubic)
                                              .SetDelay(3.5f)

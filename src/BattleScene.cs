@@ -146,7 +146,7 @@ public class BattleScene : MonoBehaviour
 
         SetupButton(_showAiCommunicationButton,
             () => TogglePause(),
-            () => UpdatePauseButtonText());
+            () => UpdateAICommunicationButtonText());
 
         SetupButton(_statusToggleButton,
             () => ToggleStatusPanels(),
@@ -154,8 +154,8 @@ public class BattleScene : MonoBehaviour
             "Status Toggle Button");
 
         SetupButton(_pauseButton,
-            () => OnTestButtonClick(),
-            () => UpdateTestButtonText(),
+            () => OnPauseButtonClick(),
+            () => UpdatePauseButtonText(),
             "Test Button",
             "一時停止");
         if (_battleMessage != null)
@@ -285,10 +285,10 @@ public class BattleScene : MonoBehaviour
             _promptWindow?.SetActive(false);
         }
 
-        UpdatePauseButtonText();
+        UpdateAICommunicationButtonText();
     }
 
-    private void UpdatePauseButtonText()
+    private void UpdateAICommunicationButtonText()
     {
         if (_showAiCommunicationButton == null)
         {
@@ -298,7 +298,7 @@ public class BattleScene : MonoBehaviour
         _showAiCommunicationButton.GetComponentInChildren<TextMeshProUGUI>();
     }
 
-    private void UpdateTestButtonText()
+    private void UpdatePauseButtonText()
     {
         if (_pauseButton == null)
         {
@@ -1847,7 +1847,7 @@ public class BattleScene : MonoBehaviour
         }
     }
 
-    private void OnTestButtonClick()
+    private void OnPauseButtonClick()
     {
         // This flips the same _isPaused flag as TogglePause, so the two buttons share one pause
         // state.
@@ -1862,7 +1862,7 @@ public class BattleScene : MonoBehaviour
             Time.timeScale = _isStatusPanelVisible ? 0f : 1f;
         }
 
-        UpdateTestButtonText();
+        UpdatePauseButtonText();
     }
 
     private IEnumerator PlayOpeningTransition()
